@@ -1,0 +1,15 @@
+using System.Net.Sockets;
+
+namespace valraDex
+{
+    /// <summary>
+    /// Per-receive state passed through BeginReceive; the buffer is reused for every read on that
+    /// socket.
+    /// </summary>
+    public class StateObject
+    {
+        public Socket workSocket = null;
+        public const int BufferSize = 1024 * 50;
+        public byte[] buffer = new byte[BufferSize];
+    }
+}
