@@ -54,12 +54,11 @@ namespace valraDex
         #region constructors
         /// <summary>
         /// Connection is asynchronous, so sends made right after construction are skipped until
-        /// Connected turns true.
+        /// Connected turns true; AsyncConnected starts receiving once the connect completes.
         /// </summary>
         public TcpLink(string ip, int port)
         {
             this.Connect(ip, port);
-            this.WaitForData();
         }
         #endregion        
 
@@ -150,6 +149,9 @@ namespace valraDex
                 StateObject oState = (StateObject)ar.AsyncState;
                 Socket socket = oState.workSocket;
                 int iReceived = socket.EndReceive(ar);
+                // 0 bytes: the peer has closed, so this receive loop ends.
+                if (iReceived == 0)
+                    return;
                 if (iReceived > 0)
                 {
                     // Each chunk is decoded on its own, so a multi-byte UTF-8 character split
@@ -187,6 +189,8 @@ namespace valraDex
         {
             //首先关掉通信端口
             Disconnect();
+            // Set true only in AsyncConnected once the connect completes.
+            this.tcpState = false;
             try
             {
                 tcpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -194,14 +198,14 @@ namespace valraDex
                 socketAsyncEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(AsyncConnected);
                 socketAsyncEventArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Parse(sIP), iPort);
 
-                tcpSocket.ConnectAsync(socketAsyncEventArgs);
+                // A connect that completes at once raises no Completed event.
+                if (!tcpSocket.ConnectAsync(socketAsyncEventArgs))
+                    AsyncConnected(tcpSocket, socketAsyncEventArgs);
             }
             catch
             {
                 //do nothing
             }
-            // Always false here; it is set true only in AsyncConnected once the connect completes.
-            this.tcpState = false;
         }
 
         private void AsyncConnected(object sender, SocketAsyncEventArgs e)
@@ -219,8 +223,7 @@ namespace valraDex
                 // is sent.
                 if (this.tcpSocket.Connected)
                 {
-                    // ASCII encoding turns non-ASCII characters into "?".
-                    byte[] byData = System.Text.Encoding.ASCII.GetBytes(strData);
+                    byte[] byData = System.Text.Encoding.UTF8.GetBytes(strData);
                     this.tcpSocket.BeginSend(byData, 0, byData.Length, SocketFlags.None, onDataSended, this);
                 }
             }
