@@ -47,7 +47,6 @@ namespace valraDex.Tests
             Thread.Sleep(500);
             Assert.False(link.tcpState);
             link.Connect("127.0.0.300", station.Port);
-            Thread.Sleep(100);
             Assert.False(link.tcpState);
         }
 
@@ -109,7 +108,8 @@ namespace valraDex.Tests
                 socket.Send(Encoding.UTF8.GetBytes("closing"));
             }
             Assert.Equal("closing", Reply());
-            Thread.Sleep(200);
+            // Unmended, the receive loop overflows the stack within about two seconds.
+            Thread.Sleep(3000);
         }
     }
 }
