@@ -43,10 +43,11 @@ namespace valraDex.Tests
             for (int i = 0; i < 100; i++)
                 Connected(station.Port).Disconnect();
 
-            TcpLink link = new TcpLink("127.0.0.1", FreePort());
-            Thread.Sleep(500);
-            Assert.False(link.tcpState);
+            TcpLink link = Connected(station.Port);
             link.Connect("127.0.0.300", station.Port);
+            Assert.False(link.tcpState);
+            link = new TcpLink("127.0.0.1", FreePort());
+            Thread.Sleep(500);
             Assert.False(link.tcpState);
         }
 
