@@ -149,9 +149,6 @@ namespace valraDex
                 StateObject oState = (StateObject)ar.AsyncState;
                 Socket socket = oState.workSocket;
                 int iReceived = socket.EndReceive(ar);
-                // 0 bytes: the peer has closed, so this receive loop ends.
-                if (iReceived == 0)
-                    return;
                 if (iReceived > 0)
                 {
                     // Each chunk is decoded on its own, so a multi-byte UTF-8 character split
@@ -171,6 +168,11 @@ namespace valraDex
                         }
                         this.revStr.Clear();
                     }
+                }
+                else
+                {
+                    // 0 bytes: the peer has closed, so this receive loop ends.
+                    return;
                 }
 
                 //Start Receiving on Socket with new Callback
