@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Text;
 
 namespace valraDex
 {
@@ -11,5 +12,6 @@ namespace valraDex
         public Socket workSocket = null;
         public const int BufferSize = 1024 * 50;
         public byte[] buffer = new byte[BufferSize];
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace valraDex
 {
@@ -50,6 +51,8 @@ namespace valraDex
         //接收数据的缓冲区，当一次接收的数据较大时，
         //可以进行分批接收然后显示，在接收的过程中添加接收的数据到这里
         private StringBuilder revStr = new StringBuilder();
+        // The socket whose receive loop runs; each socket gets one loop.
+        private Socket receiving = null;
 
         #region constructors
         /// <summary>
@@ -129,15 +132,19 @@ namespace valraDex
             {
                 StateObject oState = new StateObject();
                 oState.workSocket = this.tcpSocket;
+                // Only the first call for a socket starts its receive loop, which then keeps itself
+                // going; later calls (sends call this on completion) leave it and revStr alone.
+                if (Interlocked.Exchange(ref this.receiving, oState.workSocket) == oState.workSocket)
+                    return;
                 // Discards any partial reply gathered so far.
                 this.revStr.Clear();
 
-                // Every call starts another pending receive; sends also call this on completion,
-                // so several receives can be outstanding and all append to the same revStr.
                 this.tcpSocket.BeginReceive(oState.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(OnDataReceived), oState);
             }
             catch
             {
+                // No loop runs on this socket, so a later call may start one.
+                this.receiving = null;
                 this.tcpState = false;
             }
         }
@@ -151,9 +158,9 @@ namespace valraDex
                 int iReceived = socket.EndReceive(ar);
                 if (iReceived > 0)
                 {
-                    // Each chunk is decoded on its own, so a multi-byte UTF-8 character split
-                    // across two reads is decoded wrongly.
-                    this.revStr.Append(Encoding.UTF8.GetString(oState.buffer,0,iReceived));
+                    // The loop's decoder keeps a multi-byte UTF-8 character split across two reads.
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(iReceived)];
+                    this.revStr.Append(chars, 0, oState.decoder.GetChars(oState.buffer, 0, iReceived, chars, 0));
                     //如果一次数据接收完毕，则需要统一处理
                     if (iReceived < StateObject.BufferSize)
                     {
@@ -259,7 +266,7 @@ namespace valraDex
             {
                 //do nothing
             }
-            // Each completed send starts a fresh receive and clears the partial reply buffer.
+            // Starts receiving if the socket's receive loop has not started yet.
             this.WaitForData();
         }
         #endregion

@@ -103,12 +103,21 @@ namespace valraDex.Tests
             peer.Start();
             TcpLink link = Connected(((IPEndPoint)peer.LocalEndpoint).Port);
             link.ReadData((int)Data_Type.StationAlert);
+            string head = new string('x', StateObject.BufferSize);
             using (Socket socket = peer.AcceptSocket())
             {
                 socket.Receive(new byte[1024]);
+                // A reply longer than one read, with another request sent between its parts.
+                socket.Send(Encoding.UTF8.GetBytes(head));
+                Thread.Sleep(200);
+                link.ReadData((int)Data_Type.StationAlert);
+                socket.Receive(new byte[1024]);
                 socket.Send(Encoding.UTF8.GetBytes("closing"));
             }
-            Assert.Equal("closing", Reply());
+            StringBuilder got = new StringBuilder();
+            while (got.Length < head.Length + "closing".Length)
+                got.Append(Reply());
+            Assert.Equal(head + "closing", got.ToString());
             // Unmended, the receive loop overflows the stack within about two seconds.
             Thread.Sleep(3000);
         }
