@@ -118,7 +118,7 @@ namespace valraDex.Tests
             while (got.Length < head.Length + "closing".Length)
                 got.Append(Reply());
             Assert.Equal(head + "closing", got.ToString());
-            // Unmended, the receive loop overflows the stack within about two seconds.
+            // A receive loop that goes on after the peer closes overflows the stack within about two seconds.
             Thread.Sleep(3000);
         }
     }
